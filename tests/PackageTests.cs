@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Bson;
@@ -87,6 +88,42 @@ public class PackageTests : IDisposable
 
         Package.GenerateConfiguration("1.0.0.7", target, AssetPlatform.Windows, ".ab", true);
         Assert.False(File.Exists(target + "/com.giant.service.assetmanager"));
+    }
+
+    [Fact]
+    public void TheMenusWindowGeneratesWhenItsButtonIsPressed()
+    {
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        Console.SetIn(new StringReader("OSX\n\n\n\n\n2.0.0.1\nfalse\n\n"));
+        AssetManagerEditor.ShowServiceEditor();
+        ((AssetManagerEditor)EditorWindow.focusedWindow).OnGUI();
+        Assert.False(Directory.Exists("VellaNo.Output"));
+
+        Console.SetIn(new StringReader("Android\n\n\n\n\n\n\ny\n"));
+        AssetManagerEditor.ShowServiceEditor();
+        ((AssetManagerEditor)EditorWindow.focusedWindow).OnGUI();
+
+        JObject config = JObject.Parse(File.ReadAllText("VellaNo.Output/AssetManager/Android/com.giant.service.assetmanager"));
+        Assert.Equal("2.0.0.1", (string)config["Version"]);
+        Assert.Equal(new[] { "data/config.txt", "ui/icon.png" }, _Names(config["Assets"]));
+        Assert.Contains("Generating Asset Bundles completed.", output.ToString());
+    }
+
+    [Fact]
+    public void TheCommandLineRunsOnCommandInTheProject()
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet");
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityEditorHost.dll"), "-batchmode", "-projectPath", project,
+            "-executeMethod", "VellaNo.Service.AssetManager.Package.OnCommand", "platform:5", "targetPath:" + target, "bundleOptions:1",
+            "bundleExtension:.ab", "version:1.0.0.1", "ignoreFolders:data", "binarize:false" })
+        {
+            start.ArgumentList.Add(arg);
+        }
+        Process.Start(start).WaitForExit();
+
+        JObject config = JObject.Parse(File.ReadAllText(target + "/com.giant.service.assetmanager"));
+        Assert.Equal(new[] { "ui/icon.png.ab" }, _Names(config["Packs"]));
     }
 
     private JObject _Build(string keepFolders, string ignoreFolders, bool binarize)

@@ -26,7 +26,7 @@ namespace VellaNo.Service.AssetManager
 
             platform = (AssetPlatform)EditorGUILayout.EnumPopup("Platform:", platform);
             bundleOptions = (BuildAssetBundleOptions)EditorGUILayout.EnumPopup("Bundle Options:", bundleOptions);
-            targetPath = Path.Combine(Application.dataPath, "../VellaNo.Output/AssetManager/" + platform.ToString().ToLower());
+            targetPath = Path.Combine(Application.dataPath, "../VellaNo.Output/AssetManager/" + platform.ToString());
             bundleExtension = EditorGUILayout.TextField("Bundle Extension:", bundleExtension);
             keepFolders = EditorGUILayout.TextField("Keep Folders:", keepFolders);
             ignoreFolders = EditorGUILayout.TextField("Ignore Folders:", ignoreFolders);
