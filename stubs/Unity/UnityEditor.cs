@@ -55,8 +55,9 @@ namespace UnityEditor
                 {
                     assets.Add(assetName, File.ReadAllBytes(assetName));
                 }
-                bundleNames.Add(build.assetBundleName.ToLower());
-                _Write(Path.Combine(outputPath, build.assetBundleName.ToLower()), assets);
+                string bundleName = build.assetBundleName.ToLower();
+                bundleNames.Add(bundleName);
+                _Write(Path.Combine(outputPath, bundleName), assets);
             }
 
             var manifest = new Dictionary<string, byte[]>();
