@@ -113,8 +113,10 @@ public class PackageTests : IDisposable
     [Fact]
     public void TheCommandLineRunsOnCommandInTheProject()
     {
+        target = Path.Combine(project, "C:/Out/Windows");
         ProcessStartInfo start = new ProcessStartInfo("dotnet");
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityEditorHost.dll"), "-batchmode", "-projectPath", project,
+            "-logFile", "C:\\Temp\\Editor.log", "-importPackage", "C:\\Packages\\ui.unitypackage",
             "-executeMethod", "VellaNo.Service.AssetManager.Package.OnCommand", "platform:5", "targetPath:" + target, "bundleOptions:1",
             "bundleExtension:.ab", "version:1.0.0.1", "ignoreFolders:data", "binarize:false" })
         {

@@ -223,10 +223,10 @@ namespace VellaNo.Service.AssetManager
 
             for (int i = 0; i < sysArgs.Length; ++i)
             {
-                string[] argKeyPair = sysArgs[i].Split(":"[0]);
+                string[] argKeyPair = sysArgs[i].Split(new char[] { ':' }, 2);
                 if (argKeyPair.Length == 2)
                 {
-                    args.Add(argKeyPair[0], argKeyPair[1]);
+                    args[argKeyPair[0]] = argKeyPair[1];
                 }
             }
 
