@@ -37,13 +37,13 @@ namespace VellaNo.Service.AssetManager
 
             if (GUILayout.Button("Generate Asset Bundles..."))
             {
-                _GenerateAssetBundls();
+                _GenerateAssetBundles();
             }
 
             EditorGUILayout.Separator();
         }
 
-        private void _GenerateAssetBundls()
+        private void _GenerateAssetBundles()
         {
             Package.Make(targetPath, bundleOptions, platform, bundleExtension, keepFolders, ignoreFolders);
             Package.GenerateConfiguration(version, targetPath, platform, bundleExtension, binarize);
