@@ -137,11 +137,11 @@ namespace VellaNo.Service.AssetManager
 
                 if (fileInfo.Extension == bundleExtension)
                 {
-                    string[] dependecis = assetBundle.GetAllDependencies(packPath);
+                    string[] dependencies = assetBundle.GetAllDependencies(packPath);
                     packInfoDic.Add(packPath, new AssetPackInfo()
                     {
                         Type = AssetPackType.AB,
-                        Dependencies = dependecis.Length > 0 ? dependecis : null,
+                        Dependencies = dependencies.Length > 0 ? dependencies : null,
                         CheckCode = _ComputeMD5CodeForFile(fileInfo.FullName),
                         Size       = fileInfo.Length
                     });
