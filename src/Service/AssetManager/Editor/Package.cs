@@ -111,7 +111,7 @@ namespace VellaNo.Service.AssetManager
             }
             
             AssetBundle manifestBundle = AssetBundle.LoadFromFile(manifest.FullName);
-            AssetBundleManifest assetBundle = manifestBundle.LoadAsset<AssetBundleManifest>("AssetBundleManifest");
+            AssetBundleManifest assetBundleManifest = manifestBundle.LoadAsset<AssetBundleManifest>("AssetBundleManifest");
 
             List<string> fileList = new List<string>();
             _CollectFiles(targetPath, fileList);
@@ -137,7 +137,7 @@ namespace VellaNo.Service.AssetManager
 
                 if (fileInfo.Extension == bundleExtension)
                 {
-                    string[] dependencies = assetBundle.GetAllDependencies(packPath);
+                    string[] dependencies = assetBundleManifest.GetAllDependencies(packPath);
                     packInfoDic.Add(packPath, new AssetPackInfo()
                     {
                         Type = AssetPackType.AB,
