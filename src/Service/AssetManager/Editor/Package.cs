@@ -73,15 +73,15 @@ namespace VellaNo.Service.AssetManager
                 else
                 {
                     // Make AssetBundle
-                    string assetAbsolutePath = fileInfo.FullName.Replace("\\", "/").Replace(Application.dataPath + "/Resources/", "");
-                    string assetPath = "Assets/Resources/" + assetAbsolutePath;
+                    string relativeAssetPath = fileInfo.FullName.Replace("\\", "/").Replace(Application.dataPath + "/Resources/", "");
+                    string assetPath = "Assets/Resources/" + relativeAssetPath;
                     if (_Contains(containAssets, assetPath))
                     {
                         continue;
                     }
                     
                     AssetBundleBuild bundle = new AssetBundleBuild();
-                    bundle.assetBundleName = assetAbsolutePath + bundleExtension;
+                    bundle.assetBundleName = relativeAssetPath + bundleExtension;
                     bundle.assetNames = new string[] { assetPath };
                     bundleList.Add(bundle);
                 }
